@@ -1,0 +1,13 @@
+// Stand-in for the telephony client's COM type library IpPbx.Client.AudioDevices.Com, which cannot be had here.
+// Plain managed code: there is no COM on these machines.
+namespace IpPbx.Client.AudioDevices.Com
+{
+    /// <summary>
+    /// Data flow direction of an audio endpoint.
+    /// </summary>
+    public enum AudioDeviceDataFlow
+    {
+        AudioDeviceRender,
+        AudioDeviceCapture
+    }
+}

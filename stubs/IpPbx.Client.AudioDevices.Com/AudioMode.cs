@@ -1,0 +1,15 @@
+// Stand-in for the telephony client's COM type library IpPbx.Client.AudioDevices.Com, which cannot be had here.
+// Plain managed code: there is no COM on these machines.
+namespace IpPbx.Client.AudioDevices.Com
+{
+    /// <summary>
+    /// Audio mode the client asks a device for.
+    /// </summary>
+    public enum AudioMode
+    {
+        AudiomodeNone,
+        AudiomodeNativehs,
+        AudiomodeHeadset,
+        AudiomodeHandsfree
+    }
+}
