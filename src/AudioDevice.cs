@@ -21,7 +21,8 @@ namespace IpPbx.Client.AudioDevices.SDK
 
         /// <summary>
         /// Guards the volume control dictionary and the event sink. It is taken by the volume event
-        /// handler, by the list refresh, by the speaker/capture getters and by ClearCOMEventSink.
+        /// handler, by the list refresh, by GetSoundChannelList, by the speaker/capture getters and by
+        /// ClearCOMEventSink.
         /// Monitors are re-entrant, so a getter that refreshes the list while holding this lock
         /// does not deadlock on the same thread.
         /// </summary>
@@ -446,7 +447,7 @@ namespace IpPbx.Client.AudioDevices.SDK
         {
             try
             {
-                lock (this.audioVolumeControlInfoDict)
+                lock (this.audioVolumeControlInfoDictSyncObj)
                 {
                     // With no matching controls the dictionary stays empty, so every call
                     // enumerates and advises again.

@@ -2,6 +2,7 @@ namespace IpPbx.Client.AudioDevices.SDK.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.Threading.Tasks;
     using IpPbx.Client.AudioDevices.Com;
     using Xunit;
 
@@ -39,6 +40,26 @@ namespace IpPbx.Client.AudioDevices.SDK.Tests
             AudioVolumeControlCollection.Endpoints.Remove(this.speaker);
             AudioVolumeControlCollection.Endpoints.Remove(this.microphone);
             Assert.Empty((object[])((IAudioDevice)new TestAudioDevice()).EnumSoundChannelIDs());
+        }
+
+        [Fact]
+        public void EnumSoundChannelIDsIsNotBrokenByARefreshOnAnotherThread()
+        {
+            var slowSpeaker = new GuidHookControl("Speakers (Test Headset)");
+            AudioVolumeControlCollection.Endpoints[0] = slowSpeaker;
+            this.Com.EnumSoundChannelIDs();
+
+            Task? refresh = null;
+            slowSpeaker.OnGuidRead = () =>
+            {
+                // The refresh must wait until the listing is done.
+                refresh = Task.Run(this.device.Refresh);
+                refresh.Wait(1000);
+            };
+            var ids = (object[])this.Com.EnumSoundChannelIDs();
+            refresh!.Wait();
+
+            Assert.Equal(new[] { slowSpeaker.GUID.ToString(), this.microphone.GUID.ToString() }, ids);
         }
 
         [Fact]
@@ -88,6 +109,30 @@ namespace IpPbx.Client.AudioDevices.SDK.Tests
             this.device.Dispose();
             Assert.Empty(this.volumeEvents);
             Assert.Empty((object[])this.Com.EnumSoundChannelIDs());
+        }
+    
+        /// <summary>
+        /// An endpoint that runs <see cref="OnGuidRead"/> once, when its GUID is next read through <see cref="IAudioVolumeControl"/>.
+        /// </summary>
+        private class GuidHookControl : AudioVolumeControl, IAudioVolumeControl
+        {
+            public GuidHookControl(string friendlyName)
+                : base(friendlyName, AudioDeviceDataFlow.AudioDeviceRender)
+            {
+            }
+
+            public Action? OnGuidRead { get; set; }
+
+            Guid IAudioVolumeControl.GUID
+            {
+                get
+                {
+                    var hook = this.OnGuidRead;
+                    this.OnGuidRead = null;
+                    hook?.Invoke();
+                    return this.GUID;
+                }
+            }
         }
     }
 }

@@ -45,6 +45,8 @@ namespace IpPbx.Client.AudioDevices.SDK.Tests
 
         public void RaiseSpeakerKey(int down) => this.FireOnSpeakerKey(down);
 
+        public void Refresh() => this.UpdateAudioVolumeControlList();
+
         protected override bool OnAudiomodeChanged(AudioMode oldVal, AudioMode newVal)
         {
             this.Calls.Add($"OnAudiomodeChanged {oldVal} {newVal}");
