@@ -110,7 +110,7 @@ namespace IpPbx.Client.AudioDevices.SDK.Tests
             Assert.Empty(this.volumeEvents);
             Assert.Empty((object[])this.Com.EnumSoundChannelIDs());
         }
-    
+
         /// <summary>
         /// An endpoint that runs <see cref="OnGuidRead"/> once, when its GUID is next read through <see cref="IAudioVolumeControl"/>.
         /// </summary>
