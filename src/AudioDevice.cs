@@ -158,7 +158,7 @@ namespace IpPbx.Client.AudioDevices.SDK
         public virtual uint ProductID
         {
             // Devices that do not override ProductID and VendorID report 0 for both.
-            get { return Convert.ToUInt32(0); }
+            get { return 0; }
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace IpPbx.Client.AudioDevices.SDK
         /// </summary>
         public virtual uint VendorID
         {
-            get { return Convert.ToUInt32(0); }
+            get { return 0; }
         }
 
         #endregion
@@ -633,8 +633,7 @@ namespace IpPbx.Client.AudioDevices.SDK
                 {
                     if (this.audioVolumeControlInfoDict.ContainsKey(avcGuid))
                     {
-                        // A byte always fits in Int16, so this conversion never overflows.
-                        this.FireOnVolume(sc, Convert.ToInt16(volumePercent), AudioLevelPercentType.AudioLevelPercent);
+                        this.FireOnVolume(sc, volumePercent, AudioLevelPercentType.AudioLevelPercent);
                     }
                 }
             }
@@ -733,22 +732,22 @@ namespace IpPbx.Client.AudioDevices.SDK
         protected static List<IAudioVolumeControl> GetAudioVolumeControlsByDevice(string name)
         {
             var tmpLstAvcList = new List<IAudioVolumeControl>();
-            AudioVolumeControlCollection AVCCollection = new AudioVolumeControlCollection();
+            IAudioVolumeControlCollection AVCCollection = new AudioVolumeControlCollection();
 
             try
             {
-                ((IAudioVolumeControlCollection)AVCCollection).Initialize(name);
+                AVCCollection.Initialize(name);
 
                 // This inner try makes sure UnInitialize runs once Initialize has succeeded, even
                 // if enumeration throws. If Initialize itself throws, UnInitialize is not called.
                 try
                 {
-                    if (((IAudioVolumeControlCollection)AVCCollection).Count > 0)
+                    if (AVCCollection.Count > 0)
                     {
                         // Count is read again on every pass of the loop.
-                        for (int i = 0; i < ((IAudioVolumeControlCollection)AVCCollection).Count; i++)
+                        for (int i = 0; i < AVCCollection.Count; i++)
                         {
-                            var devicedescription = ((IAudioVolumeControlCollection)AVCCollection).GetAudioVolumeControl((uint)i) as IAudioVolumeControl;
+                            var devicedescription = AVCCollection.GetAudioVolumeControl((uint)i) as IAudioVolumeControl;
                             if (devicedescription is not null)
                             {
                                 if (!devicedescription.GUID.Equals(Guid.Empty))
@@ -761,7 +760,7 @@ namespace IpPbx.Client.AudioDevices.SDK
                 }
                 finally
                 {
-                    ((IAudioVolumeControlCollection)AVCCollection).UnInitialize();
+                    AVCCollection.UnInitialize();
                 }
             }
             catch (Exception ex)
