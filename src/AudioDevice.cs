@@ -458,9 +458,9 @@ namespace IpPbx.Client.AudioDevices.SDK
 
                     var soundChannelIds = new List<string>();
 
-                    foreach (AudioVolumeControlInfo volumeCtrl in this.audioVolumeControlInfoDict.Values)
+                    foreach (AudioVolumeControlInfo volumeCtrlInfo in this.audioVolumeControlInfoDict.Values)
                     {
-                        IAudioVolumeControl iVolumeCtrl = volumeCtrl.AudioVolumeCtrlInterface;
+                        IAudioVolumeControl iVolumeCtrl = volumeCtrlInfo.AudioVolumeCtrlInterface;
                         // IDs use Guid.ToString() in the default hyphenated form, 36 characters,
                         // in dictionary enumeration order.
                         soundChannelIds.Add(FormatGuidForLineMgr(iVolumeCtrl.GUID));
@@ -731,28 +731,28 @@ namespace IpPbx.Client.AudioDevices.SDK
         /// <param name="name">FriendlyName of the device.</param>
         protected static List<IAudioVolumeControl> GetAudioVolumeControlsByDevice(string name)
         {
-            var tmpLstAvcList = new List<IAudioVolumeControl>();
-            IAudioVolumeControlCollection AVCCollection = new AudioVolumeControlCollection();
+            var avcList = new List<IAudioVolumeControl>();
+            IAudioVolumeControlCollection avcCollection = new AudioVolumeControlCollection();
 
             try
             {
-                AVCCollection.Initialize(name);
+                avcCollection.Initialize(name);
 
                 // This inner try makes sure UnInitialize runs once Initialize has succeeded, even
                 // if enumeration throws. If Initialize itself throws, UnInitialize is not called.
                 try
                 {
-                    if (AVCCollection.Count > 0)
+                    if (avcCollection.Count > 0)
                     {
                         // Count is read again on every pass of the loop.
-                        for (int i = 0; i < AVCCollection.Count; i++)
+                        for (int i = 0; i < avcCollection.Count; i++)
                         {
-                            var devicedescription = AVCCollection.GetAudioVolumeControl((uint)i) as IAudioVolumeControl;
-                            if (devicedescription is not null)
+                            var avc = avcCollection.GetAudioVolumeControl((uint)i) as IAudioVolumeControl;
+                            if (avc is not null)
                             {
-                                if (!devicedescription.GUID.Equals(Guid.Empty))
+                                if (!avc.GUID.Equals(Guid.Empty))
                                 {
-                                    tmpLstAvcList.Add(devicedescription);
+                                    avcList.Add(avc);
                                 }
                             }
                         }
@@ -760,7 +760,7 @@ namespace IpPbx.Client.AudioDevices.SDK
                 }
                 finally
                 {
-                    AVCCollection.UnInitialize();
+                    avcCollection.UnInitialize();
                 }
             }
             catch (Exception ex)
@@ -771,10 +771,10 @@ namespace IpPbx.Client.AudioDevices.SDK
             }
             finally
             {
-                AVCCollection = null!;
+                avcCollection = null!;
             }
 
-            return tmpLstAvcList;
+            return avcList;
         }
 
         /// <summary>
