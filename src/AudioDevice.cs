@@ -460,10 +460,9 @@ namespace IpPbx.Client.AudioDevices.SDK
 
                     foreach (AudioVolumeControlInfo volumeCtrlInfo in this.audioVolumeControlInfoDict.Values)
                     {
-                        IAudioVolumeControl iVolumeCtrl = volumeCtrlInfo.AudioVolumeCtrlInterface;
                         // IDs use Guid.ToString() in the default hyphenated form, 36 characters,
                         // in dictionary enumeration order.
-                        soundChannelIds.Add(FormatGuidForLineMgr(iVolumeCtrl.GUID));
+                        soundChannelIds.Add(FormatGuidForLineMgr(volumeCtrlInfo.AudioVolumeCtrlInterface.GUID));
                     }
 
                     return soundChannelIds.ToArray();
@@ -720,8 +719,7 @@ namespace IpPbx.Client.AudioDevices.SDK
         /// <returns>A well formed string representing a GUID, as result of its ToString().</returns>
         protected static string FormatGuidForLineMgr(Guid guid)
         {
-            string guidStr = guid.ToString();
-            return guidStr;
+            return guid.ToString();
         }
 
         /// <summary>
@@ -1056,7 +1054,7 @@ namespace IpPbx.Client.AudioDevices.SDK
                             // Get connection point container, this will be used later for advising the event sink...
                             var cpc = (avc as IConnectionPointContainer)!;
 
-                            IConnectionPoint connectionPoint = null!;
+                            IConnectionPoint connectionPoint;
                             // A control without this connection point throws here. The catch below
                             // traces it and skips only that control; the loop goes on.
                             cpc.FindConnectionPoint(ref ifaceGUID, out connectionPoint);
