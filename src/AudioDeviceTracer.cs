@@ -87,7 +87,7 @@ namespace IpPbx.Client.AudioDevices.SDK
                 // Recurses one level deeper per inner exception. Only InnerException is followed,
                 // so an AggregateException lists only its first inner exception.
                 formattedException.AddRange(
-                    FormatExceptionForTrace(ex.InnerException!, indent + 1) !);
+                    FormatExceptionForTrace(ex.InnerException, indent + 1)!);
             }
 
             return formattedException.ToArray();
@@ -121,7 +121,7 @@ namespace IpPbx.Client.AudioDevices.SDK
         /// <param name="inst">Instance information where the message has been originated from.</param>
         public static void Trace(Type? sourceType, string msg, TraceType traceType, object? inst)
         {
-            string traceMsg = FormatTraceLine(sourceType, msg, inst)!;
+            string traceMsg = FormatTraceLine(sourceType, msg, inst);
 
             try
             {
@@ -160,7 +160,7 @@ namespace IpPbx.Client.AudioDevices.SDK
         /// <param name="msg">Message to be written.</param>
         /// <param name="inst">Instance information where the message has been originated from.</param>
         /// <returns>Returns the formated log line message.</returns>
-        public static string? FormatTraceLine(Type? sourceType, string msg, object? inst)
+        public static string FormatTraceLine(Type? sourceType, string msg, object? inst)
         {
             // Local time, 24-hour clock, with ten-thousandths of a second after a colon; e.g.
             // "09:05:03:0421".
